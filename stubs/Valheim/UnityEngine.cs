@@ -59,13 +59,6 @@ namespace UnityEngine
             return c;
         }
 
-        public T GetComponent<T>() where T : Component
-        {
-            foreach (var c in m_components)
-                if (c is T t) return t;
-            return null;
-        }
-
         // Unity calls Update, FixedUpdate and OnGUI on each component of a live object, private ones too.
         public void SendMessage(string method)
         {

@@ -254,7 +254,6 @@ public class Minimap : MonoBehaviour
     {
         public string m_name;
         public Vector3 m_pos;
-        public PinType m_type;
     }
 
     public readonly List<PinData> m_pins = new List<PinData>();
@@ -263,7 +262,7 @@ public class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID, Splatform.PlatformUserID author)
     {
-        var pin = new PinData { m_name = name, m_pos = pos, m_type = type };
+        var pin = new PinData { m_name = name, m_pos = pos };
         m_pins.Add(pin);
         return pin;
     }

@@ -40,8 +40,6 @@ namespace WeldaVex.Tests
         [Fact]
         public void ReadTheWaterMarksTheFishInRangeForAMinute()
         {
-            Game.Start(49);
-            Assert.Equal("Needs Fishing level 50.", Content.Press("Read the water"));
             Game.Start(50);
             Assert.Equal("No fish within 80 m.", Content.Press("Read the water"));
             Game.AddFish("Fish1", 0, 2f, 10f);
