@@ -134,9 +134,7 @@ internal static class Program
     private static List<string> Look()
     {
         s_bepInEx.SendMessage("OnGUI");
-        var shown = new List<string>(GUI.s_screen);
-        GUI.s_screen.Clear();
-        return shown;
+        return GUI.TakeScreen();
     }
 
     private static void PrintPins() =>

@@ -66,9 +66,9 @@ namespace BepInEx.Configuration
             foreach (var raw in File.ReadAllLines(path))
             {
                 string line = raw.Trim();
+                int eq = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
-                else if (!line.StartsWith("#") && line.IndexOf('=') > 0)
-                    m_read[section + "/" + line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+                else if (!line.StartsWith("#") && eq > 0) m_read[section + "/" + line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
             }
         }
 

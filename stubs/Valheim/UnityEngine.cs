@@ -192,6 +192,13 @@ namespace UnityEngine
         public static GUISkin skin { get; } = new GUISkin();
 
         public static void Label(Rect r, string text, GUIStyle style) => s_screen.Add(text);
+
+        public static List<string> TakeScreen()
+        {
+            var shown = new List<string>(s_screen);
+            s_screen.Clear();
+            return shown;
+        }
         public static void DrawTexture(Rect r, Texture t) { }
         public static void DrawTexture(Rect r, Texture t, ScaleMode mode, bool alphaBlend, float aspect, Color c, float borderWidth, float borderRadius) { }
         public static void DrawTextureWithTexCoords(Rect r, Texture t, Rect texCoords) { }

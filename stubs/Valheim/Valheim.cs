@@ -224,8 +224,7 @@ public class EffectList
 
 public class ZDO
 {
-    private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
-    public void Set(int hash, float value) => m_floats[hash] = value;
+    public void Set(int hash, float value) { } // one machine: no peer reads the synced value
 }
 
 public static class ZDOVars

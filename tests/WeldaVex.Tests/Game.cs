@@ -102,9 +102,7 @@ namespace WeldaVex.Tests
         internal static List<string> Look()
         {
             s_bepInEx.SendMessage("OnGUI");
-            var shown = new List<string>(GUI.s_screen);
-            GUI.s_screen.Clear();
-            return shown;
+            return GUI.TakeScreen();
         }
     }
 }
