@@ -263,7 +263,8 @@ namespace WeldaVex
                 __state = false;
                 try
                 {
-                    if (character == null || character != Player.m_localPlayer || ItemOf(__instance) == null) return;
+                    // a full inventory fails the pickup and the game retries: count the catch only when it can be taken
+                    if (character == null || character != Player.m_localPlayer || ItemOf(__instance) == null || !character.GetInventory().CanAddItem(ItemOf(__instance).m_itemData)) return;
                     if (Minigame.Active)
                     {
                         bool perfect = Minigame.ConsumePerfect(character as Player);

@@ -53,8 +53,10 @@ public class Player : Humanoid
 public class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_items = new List<ItemDrop.ItemData>();
+    public int m_slots = 32; // a full inventory takes nothing more
 
-    public bool AddItem(ItemDrop.ItemData item) { m_items.Add(item); return true; }
+    public bool CanAddItem(ItemDrop.ItemData item) => m_items.Count < m_slots;
+    public bool AddItem(ItemDrop.ItemData item) { if (!CanAddItem(item)) return false; m_items.Add(item); return true; }
     public List<ItemDrop.ItemData> GetAllItems() => m_items;
 }
 

@@ -77,7 +77,11 @@ namespace WeldaVex.Tests
         {
             var p = Game.Start(100, Minigame.Mode.Hooked);
             Plugin.BigChance.Value = Plugin.MasterDoubleChance.Value = 1f;
-            Assert.True(Game.AddFish("Fish1", 0, 2f, 5f).Pickup(p));
+            var f = Game.AddFish("Fish1", 0, 2f, 5f);
+            p.GetInventory().m_slots = 0; // full: the pickup fails, the game tries again
+            Assert.False(f.Pickup(p));
+            p.GetInventory().m_slots = 32;
+            Assert.True(f.Pickup(p));
             Assert.Equal(new[] { 2, 2 }, p.GetInventory().GetAllItems().Select(i => i.m_quality));
             Assert.Contains("Big catch!", Game.Said);
             Assert.Contains("Double catch: a second Fish1.", Game.Said);
@@ -93,6 +97,9 @@ namespace WeldaVex.Tests
             var f = Game.AddFish("Fish1", 1, 2f, 5f);
             Game.Step(Game.Hook(p, f), f, false);
             p.m_stamina = 10f;
+            p.GetInventory().m_slots = 0;
+            Assert.False(f.Pickup(p));
+            p.GetInventory().m_slots = 32;
             Assert.True(f.Pickup(p));
             Assert.Equal(3, f.m_itemDrop.m_itemData.m_quality);
             Assert.Equal(60f, p.m_stamina, 3);
