@@ -131,7 +131,7 @@ namespace WeldaVex
 
         private static void StartPhase(Phase p, float lv)
         {
-            float speedSense = Mathf.Clamp(Plugin.Curve(Plugin.SpeedCurve.Value, lv, 1f), 0.1f, 2f);
+            float speed = Mathf.Clamp(Plugin.Curve(Plugin.SpeedCurve.Value, lv, 1f), 0.1f, 2f);
             float thrash = Mathf.Clamp(Plugin.Curve(Plugin.ThrashCurve.Value, lv, 1f), 0.05f, 2f);
             s_phase = p;
             switch (p)
@@ -154,7 +154,7 @@ namespace WeldaVex
                     }
                 default:
                     {
-                        float d = Mathf.Lerp(s_runEasy.Value, s_runHard.Value, s_diff) * Mathf.Max(0.3f, speedSense);
+                        float d = Mathf.Lerp(s_runEasy.Value, s_runHard.Value, s_diff) * Mathf.Max(0.3f, speed);
                         if (s_kind == Kind.Long) d *= 1.3f;
                         if (s_kind == Kind.Darter) d *= 0.7f;
                         s_phaseUntil = Time.time + d;
@@ -247,8 +247,7 @@ namespace WeldaVex
                 Sound("hook");
             }
 
-            bool timesDown = Time.time >= s_phaseUntil;
-            if (timesDown)
+            if (Time.time >= s_phaseUntil)
             {
                 if (s_phase == Phase.Rest)
                 {
@@ -636,7 +635,7 @@ namespace WeldaVex
             if (!s_showBar.Value || Hud.IsUserHidden()) return;
             float s = Screen.height / 1080f;
             float dt = Time.deltaTime;
-            bool hard = Plugin.Level() >= Plugin.DoubleLevel.Value;
+            bool showKind = Plugin.Level() >= Plugin.DoubleLevel.Value;
             float pulse = 0.5f + 0.5f * Mathf.Sin(Time.time * 7f);
             bool running = s_phase == Phase.Run;
             bool tense = !running && s_phase == Phase.Tense;
@@ -700,16 +699,16 @@ namespace WeldaVex
             GUI.DrawTexture(new Rect(ix, iy, icon, icon), s_circle);
             GUI.color = new Color(0.1f, 0.08f, 0.06f, 0.95f);
             GUI.DrawTexture(new Rect(ix + 5 * s, iy + 5 * s, icon - 10 * s, icon - 10 * s), s_circle);
-            Sprite fish = null;
-            try { ItemDrop it = Plugin.ItemOf(s_fish); fish = it != null && it.m_itemData != null ? it.m_itemData.GetIcon() : null; } catch { }
+            Sprite fishIcon = null;
+            try { ItemDrop it = Plugin.ItemOf(s_fish); fishIcon = it != null && it.m_itemData != null ? it.m_itemData.GetIcon() : null; } catch { }
             float shake = tense ? Mathf.Sin(Time.time * 35f) * 3f * s : 0;
             float pull = s_fishPos * icon * 0.12f;
             GUI.color = Color.white;
-            if (fish != null && fish.texture != null)
+            if (fishIcon != null && fishIcon.texture != null)
             {
-                Rect r = fish.textureRect;
-                Rect uv = new Rect(r.x / fish.texture.width, r.y / fish.texture.height, r.width / fish.texture.width, r.height / fish.texture.height);
-                GUI.DrawTextureWithTexCoords(new Rect(ix + icon * 0.18f + pull, iy + icon * 0.18f + shake, icon * 0.64f, icon * 0.64f), fish.texture, uv);
+                Rect r = fishIcon.textureRect;
+                Rect uv = new Rect(r.x / fishIcon.texture.width, r.y / fishIcon.texture.height, r.width / fishIcon.texture.width, r.height / fishIcon.texture.height);
+                GUI.DrawTextureWithTexCoords(new Rect(ix + icon * 0.18f + pull, iy + icon * 0.18f + shake, icon * 0.64f, icon * 0.64f), fishIcon.texture, uv);
             }
             if (running && s_runDir != 0) GUI.Label(new Rect(s_runDir > 0 ? ix + icon - 14 * s : ix - 26 * s, iy + icon * 0.5f - 20 * s, 40 * s, 40 * s), s_runDir > 0 ? "\u25b6" : "\u25c0", Style(30 * s, TextAnchor.MiddleCenter, c));
             string name = "Fish";
@@ -723,7 +722,7 @@ namespace WeldaVex
             string run = s_tired ? "spent" : "run " + Mathf.Min(s_runsDone + (running ? 1 : 0), s_runsTotal) + " of " + s_runsTotal;
             GUI.Label(new Rect(tx, y + 14 * s, tw, 52 * s), run + (s_lunker ? "  •  big one" : ""), Style(14 * s, TextAnchor.MiddleRight, new Color(0.85f, 0.8f, 0.68f, 0.9f)));
             GUI.Label(new Rect(tx, y + 64 * s, tw, 22 * s), action, Style(15 * s, TextAnchor.MiddleLeft, new Color(0.9f, 0.86f, 0.78f)));
-            if (hard)
+            if (showKind)
                 GUI.Label(new Rect(tx, y + 86 * s, tw, 18 * s), KindName(s_kind), Style(12 * s, TextAnchor.MiddleLeft, new Color(0.8f, 0.75f, 0.65f, 0.8f)));
 
             // rows: the line (cracks you can see), the fish pulled in, your stamina
