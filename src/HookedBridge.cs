@@ -27,20 +27,20 @@ namespace WeldaVex
                 var tuning = hk.GetType("Hooked.Fishing.DifficultyTuning");
                 if (s_session == null || s_bar == null || tuning == null)
                 { Plugin.Warn("Hooked: FishingSession/BobberBar not found (different version?): minigame perks off."); return; }
-                const BindingFlags pub = BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Instance;
-                s_active = s_session.GetProperty("Active", pub);
-                s_sessBar = s_session.GetField("Bar", pub);
-                s_sessPlayer = s_session.GetField("player", pub);
-                s_sessPreset = s_session.GetField("preset", pub);
-                s_sessSkill = s_session.GetField("SkillLevel", pub);
-                s_sessBase = s_session.GetField("baseDifficulty", pub);
-                s_barDifficulty = s_bar.GetField("Difficulty", pub);
-                s_barHeight = s_bar.GetField("BarHeight", pub);
-                s_barMin = s_bar.GetField("MinDifficulty", pub);
-                s_barTrack = s_bar.GetField("TrackHeight", pub);
-                s_barWander = s_bar.GetField("WanderScale", pub);
-                s_presetEscape = tuning.GetField("Escape", pub);
-                var start = s_session.GetMethod("Start", pub, null, new Type[] { typeof(FishingFloat), typeof(Fish) }, null);
+                const BindingFlags all = BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Instance;
+                s_active = s_session.GetProperty("Active", all);
+                s_sessBar = s_session.GetField("Bar", all);
+                s_sessPlayer = s_session.GetField("player", all);
+                s_sessPreset = s_session.GetField("preset", all);
+                s_sessSkill = s_session.GetField("SkillLevel", all);
+                s_sessBase = s_session.GetField("baseDifficulty", all);
+                s_barDifficulty = s_bar.GetField("Difficulty", all);
+                s_barHeight = s_bar.GetField("BarHeight", all);
+                s_barMin = s_bar.GetField("MinDifficulty", all);
+                s_barTrack = s_bar.GetField("TrackHeight", all);
+                s_barWander = s_bar.GetField("WanderScale", all);
+                s_presetEscape = tuning.GetField("Escape", all);
+                var start = s_session.GetMethod("Start", all, null, new Type[] { typeof(FishingFloat), typeof(Fish) }, null);
                 if (start == null || s_sessBar == null || s_barDifficulty == null || s_barHeight == null)
                 { Plugin.Warn("Hooked: session members not found: minigame perks off."); return; }
                 h.Patch(start, prefix: new HarmonyMethod(typeof(HookedBridge), "BeforeStart"),
