@@ -98,7 +98,7 @@ namespace WeldaVex
         internal static ConfigEntry<int> SteadyLevel, DoubleLevel, LineLevel, BigLevel, SenseLevel, BoatLevel, MasterLevel;
         internal static ConfigEntry<float> DoubleChance, LineSaving, BigChance, SenseRange, BoatBonus, MasterDoubleChance;
         internal static ConfigEntry<string> SpeedCurve, BarCurve, ThrashCurve;
-        private static readonly System.Reflection.FieldInfo s_fishItem = AccessTools.Field(typeof(Fish), "m_itemDrop");
+        private static readonly FieldInfo s_fishItem = AccessTools.Field(typeof(Fish), "m_itemDrop");
         internal static Plugin Instance;
 
         internal static void Log(string m) => Instance.Logger.LogInfo(m);
